@@ -134,7 +134,7 @@ namespace CryptoQrUtilities
                                                 messageProper, Environment.NewLine);
 
 
-            ;
+            System.Diagnostics.Trace.TraceInformation(messageProper);
 
         }
 
@@ -146,7 +146,7 @@ namespace CryptoQrUtilities
             string messageProper = string.Format(CultureInfo.InvariantCulture, messageFormat, args);
 
 
-            ;
+            System.Diagnostics.Trace.TraceWarning(messageProper);
 
         }
 
@@ -158,7 +158,7 @@ namespace CryptoQrUtilities
             string messageProper = string.Format(CultureInfo.InvariantCulture, messageFormat, args);
 
 
-            ;
+            System.Diagnostics.Trace.TraceError(messageProper);
 
         }
 
@@ -170,7 +170,7 @@ namespace CryptoQrUtilities
             string messageProper = string.Format(CultureInfo.InvariantCulture, "FATAL: " + messageFormat, args);
 
 
-            ;
+            System.Diagnostics.Trace.TraceError(messageProper);
 
         }
 

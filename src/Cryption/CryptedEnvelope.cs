@@ -73,6 +73,8 @@ namespace CryptoQrUtilities.Cryption
 
                 using (var RSA = new RSACryptoServiceProvider (keySize, cspParams))
                 {
+                    RSA.PersistKeyInCsp = true;
+
                     Logger.LogInfo ("Created RSA persistent container '{0}' with key-size {1}.",
                                         containerName, RSA.KeySize);
 
