@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
-using CryptoQrUtilities;
 using CryptoQrUtilities.Cryption;
 
 namespace CryptoQrUtilities.Example
