@@ -24,6 +24,11 @@ namespace CryptoQrUtilities.Tests
             Assert.Equal(288, sealedBytes.Length);
             Assert.Equal("abcd", new CryptedEnvelope(sealedBytes).RetrieveEnvelopeContents("CryptoQrTests.KeySize", true));
             CryptedEnvelope.DeleteKeyFromContainer("CryptoQrTests.KeySize");
+
+            // Without a key size the container gets a 2048-bit key as well.
+            CryptedEnvelope.CreateRsaPersistentKeyContainer("CryptoQrTests.DefaultKeySize");
+            Assert.Equal(288, new CryptedEnvelope("abcd", "CryptoQrTests.DefaultKeySize", true).EncryptedContents.Length);
+            CryptedEnvelope.DeleteKeyFromContainer("CryptoQrTests.DefaultKeySize");
         }
 
         [Fact]

@@ -50,7 +50,7 @@ namespace CryptoQrUtilities.Cryption
         /// <param name="containerName">The caller designated container name.</param>
         /// <param name="useMachineLevelStore">True/False to store the container at the machine level ('All Users') or user level ('This user only').</param>
         /// <param name="keySize">Public/Private key size to use.</param>
-        public static void CreateRsaPersistentKeyContainer (string containerName, bool useMachineLevelStore = true, int keySize = 1024)
+        public static void CreateRsaPersistentKeyContainer (string containerName, bool useMachineLevelStore = true, int keySize = 2048)
         {
             if (s_containerStoreLocation.ContainsKey (containerName))
             {
