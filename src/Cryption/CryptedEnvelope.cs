@@ -84,7 +84,7 @@ namespace CryptoQrUtilities.Cryption
             catch (CryptographicException cex)
             {
                 Logger.LogFatal ("While creating persistent RSA key container '{0}', caught exception {1}",
-                                    containerName, cex.ToString ());   // should never man this happens.
+                                    containerName, cex.ToString ());   // this should never happen.
 
                 throw;
             }
@@ -126,7 +126,7 @@ namespace CryptoQrUtilities.Cryption
             catch (CryptographicException cex)
             {
                 Logger.LogFatal ("While deleting persistent RSA key from container '{0}', caught exception {1}",
-                                    containerName, cex.ToString ());   // should never man this happens.
+                                    containerName, cex.ToString ());   // this should never happen.
 
                 throw;
             }
