@@ -3,8 +3,6 @@ using System;
 
 using System.Globalization;
 
-using System.Security.Cryptography;
-
 
 
 
@@ -85,11 +83,7 @@ namespace CryptoQrUtilities
 
             };
 
-            var resultBitmap = qrEncoder.Write(text);
-
-
-
-            return resultBitmap;
+            return qrEncoder.Write(text);
 
         }
         #endregion
